@@ -401,9 +401,10 @@ namespace LordaTor.Dal.MSSQL
                         }
                     }
 
-                    // After all mapping functions have run, one more result set is still required
-                    // for the output values, and its first row is passed to SetOutputData.
-                    if (!reader.NextResult())
+                    // After all mapping functions have run, the last NextResult has already moved to
+                    // the result set that must hold the output values, and its first row is passed
+                    // to SetOutputData.
+                    if (!areDataAvailable)
                     {
                         throw new InvalidOperationException("Ожидается таблица с данными для OUTPUT полей процедуры, но она не была предоставлена.");
                     }
