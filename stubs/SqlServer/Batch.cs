@@ -294,29 +294,17 @@ namespace SqlServerStandIn
         /// </summary>
         private static List<string> SplitStatements(string text)
         {
-            var hidden = Hide(text);
-            var result = new List<string>();
-            int start = 0, depth = 0;
-            for (var i = 0; i < hidden.Length; i++)
+            return Split(text, (hidden, start, i) =>
             {
-                var c = hidden[i];
-                depth += c == '(' ? 1 : c == ')' ? -1 : 0;
-                if (depth != 0 || (c != ';' && c != '\n') || Continued.IsMatch(hidden.Substring(start, i - start).Trim()))
+                if ((hidden[i] != ';' && hidden[i] != '\n') || Continued.IsMatch(hidden.Substring(start, i - start).Trim()))
                 {
-                    continue;
+                    return false;
                 }
                 var next = NextStatement.Match(hidden, i + 1);
-                var current = hidden.Substring(start, i - start).TrimStart();
-                var updateSet = current.StartsWith("UPDATE", StringComparison.OrdinalIgnoreCase)
+                var updateSet = hidden.Substring(start, i - start).TrimStart().StartsWith("UPDATE", StringComparison.OrdinalIgnoreCase)
                                 && next.Groups[1].Value.Equals("SET", StringComparison.OrdinalIgnoreCase) && !next.Groups[2].Success;
-                if (c == ';' || (next.Success && !updateSet))
-                {
-                    result.Add(text.Substring(start, i - start));
-                    start = i + 1;
-                }
-            }
-            result.Add(text.Substring(start));
-            return result;
+                return hidden[i] == ';' || (next.Success && !updateSet);
+            });
         }
 
         /// <summary>
@@ -324,13 +312,18 @@ namespace SqlServerStandIn
         /// </summary>
         private static List<string> SplitTopLevel(string text)
         {
+            return Split(text, (hidden, start, i) => hidden[i] == ',');
+        }
+
+        private static List<string> Split(string text, Func<string, int, int, bool> endsAt)
+        {
             var hidden = Hide(text);
             var result = new List<string>();
             int start = 0, depth = 0;
             for (var i = 0; i < hidden.Length; i++)
             {
                 depth += hidden[i] == '(' ? 1 : hidden[i] == ')' ? -1 : 0;
-                if (depth == 0 && hidden[i] == ',')
+                if (depth == 0 && endsAt(hidden, start, i))
                 {
                     result.Add(text.Substring(start, i - start));
                     start = i + 1;

@@ -82,7 +82,7 @@ namespace SqlServerStandIn
         {
             var values = rows.Select(r => r[index]).Where(v => !(v is DBNull)).ToList();
             var first = values.FirstOrDefault();
-            if (first is double)
+            if (values.Any(v => v is double))
             {
                 return Parse(name, "FLOAT");
             }
@@ -94,7 +94,7 @@ namespace SqlServerStandIn
             {
                 return Parse(name, "VARBINARY");
             }
-            return Parse(name, values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? "INT" : "BIGINT");
+            return Parse(name, values.All(v => v is long && (long)v >= int.MinValue && (long)v <= int.MaxValue) ? "INT" : "BIGINT");
         }
 
         /// <summary>
