@@ -85,13 +85,12 @@ namespace LordaTor.Dal.MSSQL
         /// Destructor.
         /// </summary>
         /// <remarks>
-        /// The Garbage Collector handles all calls to Object.Finalize. Thus we shouldn't need to call this.
-        /// But it doesn't hurt for safety measures.
+        /// The connection and the transaction are managed objects that may already be finalized, so
+        /// they are not touched here. The connection pool reclaims an abandoned connection, and the
+        /// server rolls back its pending transaction when that connection is reset.
         /// </remarks>
         ~MsSqlExecutionContext()
         {
-            // Perform the actual disposal
-            Dispose();
         }
 
         /// <summary>
@@ -112,9 +111,18 @@ namespace LordaTor.Dal.MSSQL
             if (_transaction != null)
             {
                 // A transaction still pending at disposal is always rolled back and never
-                // committed, so work is kept only after an explicit Commit. If this rollback
-                // throws, the flag below is not set and a later Dispose tries again.
-                _transaction.Rollback();
+                // committed, so work is kept only after an explicit Commit. A failed rollback, as
+                // when the connection or the server has already ended the transaction, is logged
+                // as a warning and does not stop the connection from being released.
+                try
+                {
+                    _transaction.Rollback();
+                }
+                catch (Exception ex)
+                {
+                    LogProvider.Current.Warn("Ошибка отката транзакции при удалении её в методе Dispose().", ex);
+                }
+
                 _transaction.Dispose();
             }
 

@@ -110,12 +110,16 @@ namespace LordaTor.Dal.MSSQL
                 case SqlDbType.NVarChar:
                 case SqlDbType.VarBinary:
                 case SqlDbType.VarChar:
-                    // Length-bearing types get "(MAX)" when FieldSize is null and the size
-                    // otherwise, so NVarChar with FieldSize 50 gives "DECLARE @Name AS
-                    // NVARCHAR(50)"; all other types get no length.
+                    // Length-bearing types get the size when FieldSize is set, so NVarChar with
+                    // FieldSize 50 gives "DECLARE @Name AS NVARCHAR(50)". Without it the variable
+                    // ones get "(MAX)", and Binary, Char and NChar, which take no MAX, get no length
+                    // and so SQL Server's default of 1; all other types get no length.
                     if (parameter.FieldSize == null)
                     {
-                        result += @"(MAX)";
+                        if (type != SqlDbType.Binary && type != SqlDbType.Char && type != SqlDbType.NChar)
+                        {
+                            result += @"(MAX)";
+                        }
                     }
                     else
                     {

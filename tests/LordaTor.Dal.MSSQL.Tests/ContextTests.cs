@@ -60,6 +60,17 @@ namespace LordaTor.Dal.MSSQL.Tests
                 first.Dispose();
                 first.Dispose();
                 Assert.Equal(3, Scalar(second, "SELECT COUNT(*) FROM " + table));
+
+                // Close already ended the transaction, so the rollback in Dispose fails; Dispose
+                // still completes.
+                var closed = Factory.Create();
+                closed.Open();
+                closed.BeginTransaction();
+                closed.ExecuteNonQuery(new Script("INSERT INTO " + table + " VALUES (5, N'e')"));
+                closed.Close();
+                closed.Dispose();
+                Assert.Throws<ObjectDisposedException>(() => closed.Open());
+                Assert.Equal(3, Scalar(second, "SELECT COUNT(*) FROM " + table));
             }
         }
 

@@ -26,6 +26,8 @@ namespace LordaTor.Dal.MSSQL.Tests
             // The generic form takes the type from T even when the value is null.
             Assert.Equal("DECLARE @s AS NVARCHAR(50)", new SqlQueryParameter<string>(null, name: "@s", fieldSize: 50).ToDeclareString());
             Assert.Equal("DECLARE @s AS NVARCHAR(MAX)", new SqlQueryParameter("x", name: "@s").ToDeclareString());
+            // Fixed-length types take no MAX, so without a size they keep the server's default.
+            Assert.Equal("DECLARE @c AS NCHAR", new SqlQueryParameter('x', name: "@c").ToDeclareString());
             Assert.Equal("DECLARE @b AS BIGINT", new SqlQueryParameter(7, SqlDbType.BigInt, name: "@b").ToDeclareString());
             // A given type converts the value through its CLR type, and a nameless one is positional.
             Assert.Equal("42", new SqlQueryParameter("42", SqlDbType.Int).ToAssignString());
