@@ -102,8 +102,7 @@ namespace LordaTor.Dal.MSSQL
             // Check explicit dispose
             if (_disposed)
             {
-                // Second and later calls do nothing because of this flag, including the
-                // finalizer's call after an explicit Dispose.
+                // Second and later calls do nothing because of this flag.
                 return;
             }
 
