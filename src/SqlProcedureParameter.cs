@@ -83,8 +83,8 @@ namespace LordaTor.Dal.MSSQL
         /// </summary>
         public new T Value
         {
-            get { return (T)((SqlProcedureParameter)this).Value; }
-            set { ((SqlProcedureParameter)this).Value = value; }
+            get { return (T)base.Value; }
+            set { base.Value = value; }
         }
 
         /// <summary>

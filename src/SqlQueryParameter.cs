@@ -68,8 +68,8 @@ namespace LordaTor.Dal.MSSQL
         /// </summary>
         public new T Value
         {
-            get { return (T)((SqlQueryParameter)this).Value; }
-            set { ((SqlQueryParameter)this).Value = value; }
+            get { return (T)base.Value; }
+            set { base.Value = value; }
         }
 
         /// <summary>
